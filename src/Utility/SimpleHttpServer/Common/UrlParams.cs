@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace DALRORO.Utility.SimpleHttpServer.Common
+{
+    internal class UrlParams : Dictionary<string, string>
+    {
+        public UrlParams()
+        { }
+    }
+}

@@ -1,0 +1,8 @@
+namespace DALRORO.Utility.SimpleHttpServer.Helpers
+{
+	/// <summary>
+	/// Reports whether pushed content reached the client.
+	/// </summary>
+	delegate void PushCompletedHandler(PushedContent content, bool ok);
+
+}
