@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 
 using DALRORO.Profiler.Common;
-using DALRORO.Profiler.Runtime;
 
 namespace DALRORO.Profiler
 {

@@ -2,6 +2,9 @@ using System;
 
 namespace DALRORO.Utility.SimpleHttpServer.TwoWayClient
 {
+    /// <summary>
+    /// Base of observe results; Url says which observed url reported.
+    /// </summary>
     abstract internal class ObserveUrlEventArgs : EventArgs
     {
         public ObserveUrlEventArgs(string url)
@@ -11,16 +14,5 @@ namespace DALRORO.Utility.SimpleHttpServer.TwoWayClient
 
 
         public string Url { get; private set; }
-    }
-
-    internal class ObserveUrlErrorEventArgs : ObserveUrlEventArgs
-    {
-        public ObserveUrlErrorEventArgs(string url, string error)
-            : base(url)
-        {
-            Message = error;
-        }
-        
-        public string Message {get;private set;}
     }
 }

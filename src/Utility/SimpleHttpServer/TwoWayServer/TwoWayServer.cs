@@ -28,7 +28,7 @@ namespace DALRORO.Utility.SimpleHttpServer.TwoWayServer
 		/// <summary>
 		/// Each session gets its own queue per url, allocated from that url's shared pushed queue.
 		/// </summary>
-		class ContentQueue : Dictionary<string, BlockingQueue<PushedContent>> { } // url->queue
+		class ContentQueue : Dictionary<string, Helpers.BlockingQueue<PushedContent>> { } // url->queue
 		class PushedContentQueue : MultiBlockingQueue<PushedContent> { };
 		class PushedContentMap : Dictionary<string, PushedContentQueue> { }; // url->subscribing queues
 		class SessionContentQueue : Dictionary<IHttpSession, ContentQueue> { }
@@ -109,7 +109,7 @@ namespace DALRORO.Utility.SimpleHttpServer.TwoWayServer
 			ReleaseSessionContentQueue(session);		
 		}
 
-		private BlockingQueue<PushedContent> GetContentQueue(IHttpSession session, string url)
+		private Helpers.BlockingQueue<PushedContent> GetContentQueue(IHttpSession session, string url)
 		{
 			lock (m_ContentQueueLock)
 			{
@@ -163,10 +163,10 @@ namespace DALRORO.Utility.SimpleHttpServer.TwoWayServer
 
 				ContentQueue contentQueue = m_SessionContentQueue[session];
 
-				foreach (KeyValuePair<string, BlockingQueue<PushedContent>> urlQueue in contentQueue)
+				foreach (KeyValuePair<string, Helpers.BlockingQueue<PushedContent>> urlQueue in contentQueue)
 				{
 					string url = urlQueue.Key;
-					BlockingQueue<PushedContent> subscribingQueue = urlQueue.Value;
+					Helpers.BlockingQueue<PushedContent> subscribingQueue = urlQueue.Value;
 					
 					// Every url in a session map was taken from the pushed map, and urls are never
 					// removed from it, so this lookup finds it.
@@ -182,7 +182,7 @@ namespace DALRORO.Utility.SimpleHttpServer.TwoWayServer
 
 		public void OnHttpSessionRequest(IHttpSession session, IHttpRequest request, IResponseHeaders headers)
 		{
-			BlockingQueue<PushedContent> queue = GetContentQueue(session, request.Url);
+			Helpers.BlockingQueue<PushedContent> queue = GetContentQueue(session, request.Url);
 
 			if (queue == null)
 			{
