@@ -182,6 +182,12 @@ namespace DALRORO.Utility.SimpleHttpServer.Server
         {
             lock(this)
             {
+                if (IsRunning)
+                {
+                    IsRunning = false;
+                    m_handler.OnHttpServerStop(this.FriendlyName + " stopped");
+                }
+
                 if (m_server != null)
                 {
                     try
@@ -193,12 +199,6 @@ namespace DALRORO.Utility.SimpleHttpServer.Server
                         s_logger.Warning(this.FriendlyName + " error: StopThreadEntry failed: {0}", ex.Message);
                     }
                     m_server = null;
-                }
-
-                if (IsRunning)
-                {
-                    IsRunning = false;
-                    m_handler.OnHttpServerStop(this.FriendlyName + " stopped");
                 }
 
                 m_handler = null;
