@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -16,11 +17,13 @@ using Xunit;
 namespace DALRORO.Profiler.Tests
 {
     /// <summary>
-    /// Answers each request on an ordinary url with 200 "got it" and keeps the last request.
+    /// Answers each request on an ordinary url with 200 "got it" and keeps the last request and
+    /// the bodies of all.
     /// </summary>
     class RecordingHandler : IHttpTwoWayServerHandler
     {
         public readonly ManualResetEvent Started = new ManualResetEvent(false);
+        public readonly BlockingCollection<string> Bodies = new BlockingCollection<string>();
         public IHttpRequest LastRequest;
 
         public void OnHttpServerStart(bool ok, string message) { if (ok) Started.Set(); }
@@ -32,6 +35,7 @@ namespace DALRORO.Profiler.Tests
         public void OnHttpSessionRequest(IHttpSession session, IHttpRequest request, IResponseHeaders headers)
         {
             LastRequest = request;
+            Bodies.Add(Encoding.UTF8.GetString(request.MessageBody));
             session.SendResponse(HttpStatusCode.OK, headers, Encoding.UTF8.GetBytes("got it"));
         }
 

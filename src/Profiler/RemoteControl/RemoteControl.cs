@@ -159,7 +159,7 @@ namespace DALRORO.Profiler.RemoteControl
 
         #endregion
 
-        ITwoWayClient m_client = new TwoWayClient();
+        ITwoWayClient m_client;
 
         public RemoteControlClientImpl()
         {
@@ -170,6 +170,8 @@ namespace DALRORO.Profiler.RemoteControl
 
         void IRemoteControl.Start()
         {
+            // Stop drops the client, so each start begins with a new one.
+            m_client = new TwoWayClient();
             // The profiler is always reached on this machine, at the configured port.
             m_client.Address = new HttpAddress("localhost", ServerPort);
 
