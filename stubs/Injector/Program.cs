@@ -10,16 +10,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using DALRORO.Utility;
 
 namespace DALRORO.Injector
 {
-    class Node
-    {
-        public string Token;
-        public Node Bit0;
-        public Node Bit1;
-    }
-
     static class Program
     {
         const string HideMark = "[HideAtRuntime]";
@@ -72,18 +66,18 @@ namespace DALRORO.Injector
             if (tokens.Count == 0)
                 return;
 
-            PriorityQueue<Node, int> queue = new PriorityQueue<Node, int>();
+            PriorityQueue<HuffmanNode, int> queue = new PriorityQueue<HuffmanNode, int>();
             foreach (IGrouping<string, string> group in tokens.GroupBy(t => t))
-                queue.Enqueue(new Node { Token = group.Key }, group.Count());
+                queue.Enqueue(new HuffmanNode { Token = group.Key }, group.Count());
             while (queue.Count > 1)
             {
-                Node bit0, bit1;
+                HuffmanNode bit0, bit1;
                 int weight0, weight1;
                 queue.TryDequeue(out bit0, out weight0);
                 queue.TryDequeue(out bit1, out weight1);
-                queue.Enqueue(new Node { Bit0 = bit0, Bit1 = bit1 }, weight0 + weight1);
+                queue.Enqueue(new HuffmanNode { Bit0 = bit0, Bit1 = bit1 }, weight0 + weight1);
             }
-            Node root = queue.Dequeue();
+            HuffmanNode root = queue.Dequeue();
             WriteTree(writer, root);
 
             Dictionary<string, bool[]> paths = new Dictionary<string, bool[]>();
@@ -108,7 +102,7 @@ namespace DALRORO.Injector
                 writer.Write(current);
         }
 
-        static void WriteTree(BinaryWriter writer, Node node)
+        static void WriteTree(BinaryWriter writer, HuffmanNode node)
         {
             writer.Write(node.Token != null);
             if (node.Token != null)
@@ -120,7 +114,7 @@ namespace DALRORO.Injector
             WriteTree(writer, node.Bit1);
         }
 
-        static void CollectPaths(Node node, List<bool> path, Dictionary<string, bool[]> paths)
+        static void CollectPaths(HuffmanNode node, List<bool> path, Dictionary<string, bool[]> paths)
         {
             if (node.Token != null)
             {
