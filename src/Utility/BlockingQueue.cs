@@ -56,8 +56,11 @@ namespace DALRORO.Utility
                 if (!m_waitEvent.WaitOne(timeout))
                     return default(T);
 
-                // Dequeue original queue outside of sync block
-                return base.Dequeue();
+                // Taken under the inner lock, as Enqueue may be adding the next item
+                lock (m_waitEvent)
+                {
+                    return base.Dequeue();
+                }
             }
         }
 

@@ -48,7 +48,10 @@ namespace DALRORO.Utility.SimpleHttpServer.Helpers
                 if (!m_waitEvent.WaitOne(timeout, false))
                     return default (T);
 
-                return (T) base.Dequeue();
+                lock ((m_waitEvent))
+                {
+                    return (T) base.Dequeue();
+                }
             }
         }
 
