@@ -150,14 +150,28 @@ namespace DALRORO.Profiler.Tests
             Assert.All(names, n => Assert.StartsWith("profile-DALRORO.Profiler.Tests-", n));
         }
 
+        /// <summary>
+        /// Runs this assembly as an application through Program.Main and gives its exit code.
+        /// </summary>
+        static int RunAsApplication(string arguments)
+        {
+            using (Process application = Process.Start("dotnet", "\"" + typeof(RuntimeTests).Assembly.Location + "\" " + arguments))
+            {
+                Assert.True(application.WaitForExit(20000));
+                return application.ExitCode;
+            }
+        }
+
         [Fact]
         public void ShutdownEndsTheApplication()
         {
-            using (Process application = Process.Start("dotnet", "\"" + typeof(RuntimeTests).Assembly.Location + "\""))
-            {
-                Assert.True(application.WaitForExit(20000));
-                Assert.Equal(0, application.ExitCode);
-            }
+            Assert.Equal(0, RunAsApplication(""));
+        }
+
+        [Fact]
+        public void FirstCallsFromSeveralThreadsWaitForStartUp()
+        {
+            Assert.Equal(0, RunAsApplication("first-calls"));
         }
     }
 }

@@ -37,7 +37,12 @@ namespace DALRORO.Profiler
         /// </summary>
         internal static IList<MethodInfo> Methods = new List<MethodInfo>(s_MethodInfoSize);
         internal static int MethodCount = 0;
-        static bool m_IsRuntimeModuleInitialized = false;
+        static bool m_IsRuntimeModuleStarted = false;
+        /// <summary>
+        /// Set when the first setup has ended, done or failed; the entry points read it without
+        /// the lock.
+        /// </summary>
+        static volatile bool m_IsRuntimeModuleInitialized = false;
         static string ExecutableName = "(unknown)";
         /// <summary>
         /// Holds the pieces of one name record until its terminating "." arrives; cleared after
@@ -53,25 +58,23 @@ namespace DALRORO.Profiler
         #region Runtime initialization
 
         /// <summary>
-        /// Idempotent: only the first caller gets past the flag. The flag is set before loading
-        /// finishes, so a concurrent caller returns while Methods may still be filling.
+        /// Idempotent: only the first caller gets past the started flag. It holds the lock until
+        /// setup has ended, so a concurrent caller waits until every method is registered.
         /// </summary>
         internal static void InitRuntimeModule(Assembly callingAssembly)
         {
+            // Methods doubles as the init lock; a call that setup itself makes on this thread
+            // enters it again and returns at the started flag.
+            System.Threading.Monitor.Enter(Methods);
             try
             {
                 var startedOk = true;
 
-                // Methods doubles as the init lock; the flag is read without it in EnterMethod, so
-                // this lock only settles who runs setup.
-                lock (Methods)
+                if (m_IsRuntimeModuleStarted)
                 {
-                    if (m_IsRuntimeModuleInitialized)
-                    {
-                        return;
-                    }
-                    m_IsRuntimeModuleInitialized = true;
+                    return;
                 }
+                m_IsRuntimeModuleStarted = true;
 
                 // Hooked before the filter level is set and before any logging, so even the first
                 // messages reach the runtime logger.
@@ -219,6 +222,11 @@ namespace DALRORO.Profiler
             {
                 var rex = new RuntimeException("InitRuntimeModule failed", ex);
                 throw rex;
+            }
+            finally
+            {
+                m_IsRuntimeModuleInitialized = true;
+                System.Threading.Monitor.Exit(Methods);
             }
         }
 
