@@ -53,6 +53,8 @@ namespace DALRORO.Utility.SimpleHttpServer.Helpers
         public void Close()
         {
             m_IsRunning = false;
+            // wakes the worker thread from its wait, so it sees the flag and ends
+            m_ItemQueue.Enqueue(default(T));
         }
 
 
@@ -90,7 +92,7 @@ namespace DALRORO.Utility.SimpleHttpServer.Helpers
 
             if (disposing)
             {
-                m_IsRunning = false;
+                Close();
             }
             disposed = true;
         }
