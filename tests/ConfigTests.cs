@@ -19,6 +19,9 @@ namespace DALRORO.Profiler.Tests
             Assert.Equal(RuntimeConfig.Instance.ReportFolderNetFull, old.ReportFolderNetFull);
             Assert.Equal(RuntimeConfig.Instance.ReportFolderNetCF, old.ReportFolderNetCF);
             Assert.Equal(4515, old.ServerControlPort);
+            AppConfig same = new AppConfig { OutputFolder = "$(AppDir)" };
+            AppConfig.Sanitize(same);
+            Assert.True(old.Equals(same));
 
             AppConfig current = new AppConfig { Version = 1, OutputFolder = "$(AppDir)-Profiled", ServerControlPort = 80 };
             AppConfig.Sanitize(current);

@@ -146,6 +146,12 @@ namespace DALRORO.Profiler.Config
             // Port 0 counts as unset and is replaced with the default port.
             if (config.ServerControlPort == 0)
                 config.ServerControlPort = RuntimeConfig.Instance.ServerControlPort;
+
+            if (config.ExcludeFiles == null)
+                config.ExcludeFiles = RuntimeConfig.Instance.ExcludeFiles;
+
+            if (config.SignActions == null)
+                config.SignActions = RuntimeConfig.Instance.SignActions;
         }
 
         public override bool Equals(object obj)
