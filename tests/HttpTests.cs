@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -81,32 +82,75 @@ namespace DALRORO.Profiler.Tests
             Assert.Equal("body", Encoding.UTF8.GetString(m_handler.LastRequest.MessageBody));
         }
 
-        [Fact]
-        public void PushedContentReachesAnObserver()
+        /// <summary>
+        /// A client observing /observe that collects the content of each 200 it gets.
+        /// </summary>
+        TwoWayClient Observe(BlockingCollection<string> received)
         {
-            m_server.StartPush("/observe");
-            string received = null;
-            ManualResetEvent got = new ManualResetEvent(false);
             TwoWayClient client = new TwoWayClient();
             client.ObserveUrlEvent += (sender, e) =>
             {
                 ObserveUrlOKEventArgs ok = e as ObserveUrlOKEventArgs;
                 if (ok != null && ok.Status == HttpStatusCode.OK)
-                {
-                    received = Encoding.UTF8.GetString(ok.Content);
-                    got.Set();
-                }
+                    received.Add(Encoding.UTF8.GetString(ok.Content));
             };
             client.AddUrlObserver("/observe");
             client.Address = m_address;
+            return client;
+        }
 
-            // Content is kept only for polls that have begun, so push until one is answered.
-            for (int i = 0; i < 50 && !got.WaitOne(100); i++)
-                m_server.Push("/observe", "text/plain", Encoding.UTF8.GetBytes("hello"));
+        /// <summary>
+        /// Content is kept only for polls that have begun, so push until the text comes back.
+        /// </summary>
+        bool PushUntilObserved(BlockingCollection<string> received, string text)
+        {
+            string got;
+            for (int i = 0; i < 200; i++)
+            {
+                m_server.Push("/observe", "text/plain", Encoding.UTF8.GetBytes(text));
+                if (received.TryTake(out got, 100) && got == text)
+                    return true;
+            }
+            return false;
+        }
+
+        [Fact]
+        public void PushedContentReachesAnObserver()
+        {
+            m_server.StartPush("/observe");
+            BlockingCollection<string> received = new BlockingCollection<string>();
+            TwoWayClient client = Observe(received);
+
+            Assert.True(PushUntilObserved(received, "hello"));
             client.Address = null;
+        }
 
-            Assert.True(got.WaitOne(0));
-            Assert.Equal("hello", received);
+        [Fact]
+        public void ObservingAUrlAgainLeavesOneLoop()
+        {
+            // Each loop and session holds a pool thread; with enough of them the second loop
+            // starts at once instead of waiting for the pool to grow.
+            ThreadPool.SetMinThreads(32, 32);
+            m_server.StartPush("/observe");
+            BlockingCollection<string> received = new BlockingCollection<string>();
+            TwoWayClient client = Observe(received);
+            Assert.True(PushUntilObserved(received, "first"));
+
+            // The first loop is still waiting on its long poll when the url is observed again.
+            client.RemoveUrlObserver("/observe");
+            client.AddUrlObserver("/observe");
+            Assert.True(PushUntilObserved(received, "again"));
+
+            // From now on each push is to come back once, from the one loop left.
+            string[] pushed = Enumerable.Range(0, 20).Select(i => i.ToString()).ToArray();
+            foreach (string text in pushed)
+            {
+                m_server.Push("/observe", "text/plain", Encoding.UTF8.GetBytes(text));
+                Thread.Sleep(100);
+            }
+            Thread.Sleep(500);
+            client.Address = null;
+            Assert.Equal(pushed, received.Where(text => text != "first" && text != "again"));
         }
 
         [Fact]

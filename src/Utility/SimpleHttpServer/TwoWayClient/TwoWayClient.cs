@@ -21,6 +21,12 @@ namespace DALRORO.Utility.SimpleHttpServer.TwoWayClient
 		IDictionary<string, int> m_observedUrls = new Dictionary<string, int>();
 
 		/// <summary>
+		/// The newest loop per url, under the same lock; a loop that is no longer the newest for its
+		/// url ends, so a url removed and added again keeps one loop.
+		/// </summary>
+		IDictionary<string, ObserveUrlArg> m_observeLoops = new Dictionary<string, ObserveUrlArg>();
+
+		/// <summary>
 		/// Generation counter; each Address change bumps it so loops started for an older address
 		/// exit.
 		/// </summary>
@@ -113,6 +119,7 @@ namespace DALRORO.Utility.SimpleHttpServer.TwoWayClient
 		void StartUrlObserver(string url, int freshness)
 		{
 			ObserveUrlArg arg = new ObserveUrlArg(url, freshness);
+			m_observeLoops[url] = arg;
 			ThreadPool.QueueUserWorkItem(ObserveUrlThreadEntry, arg);
 		}
 
@@ -176,7 +183,7 @@ namespace DALRORO.Utility.SimpleHttpServer.TwoWayClient
 
 				lock (m_observedUrls)
 				{
-					if (!m_observedUrls.ContainsKey(arg.Url))
+					if (!m_observedUrls.ContainsKey(arg.Url) || m_observeLoops[arg.Url] != arg)
 						break;
 				}
 
@@ -192,10 +199,15 @@ namespace DALRORO.Utility.SimpleHttpServer.TwoWayClient
 					status = client.Get(address, arg.Url, out headers, out content);		
 					ObserveUrlEventArgs args = new ObserveUrlOKEventArgs(arg.Url, status, headers, content);
 
-					// The address changed while this request was in flight, so its result is
-					// dropped instead of reported.
+					// The address changed, or a newer loop took the url, while this request was in
+					// flight, so its result is dropped instead of reported.
 					if (arg.Freshness < m_addressFreshness)
 						break;
+					lock (m_observedUrls)
+					{
+						if (m_observeLoops[arg.Url] != arg)
+							break;
+					}
 
 
 					RaiseObserveUrlEvent(args);
