@@ -131,7 +131,12 @@ namespace DALRORO.SigningUtilities
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            // Combined without regard to order from what CompareTo compares, so equal lists hash
+            // alike.
+            int hash = Count;
+            foreach (SigningSetting setting in this)
+                hash ^= setting.Action.GetHashCode();
+            return hash;
         }
     }
 }

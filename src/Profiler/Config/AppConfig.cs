@@ -198,9 +198,8 @@ namespace DALRORO.Profiler.Config
 
         public override int GetHashCode()
         {
-            // The hash is reference-based although Equals compares contents, so equal configs may
-            // hash differently.
-            return base.GetHashCode();
+            // Built from members that Equals compares, so equal configs hash alike.
+            return (OutputFolder ?? "").GetHashCode() ^ ServerControlPort;
         }
     }
 }

@@ -103,9 +103,12 @@ namespace DALRORO.AssemblyInjector.Engine.Common
         /// <returns>Hash-code</returns>
         public override int GetHashCode()
         {
-            // The hash stays reference-based even though Equals compares contents, so two equal
-            // lists can hash differently in a dictionary or set.
-            return base.GetHashCode();
+            // Combined without regard to order and with the comparison CompareTo uses, so equal
+            // lists hash alike.
+            int hash = Count;
+            foreach (string item in this)
+                hash ^= item == null ? 0 : StringComparer.CurrentCulture.GetHashCode(item);
+            return hash;
         }
 
         #endregion
