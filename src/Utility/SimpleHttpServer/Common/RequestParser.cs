@@ -83,7 +83,7 @@ namespace DALRORO.Utility.SimpleHttpServer.Common
             req.Url = path.Substring(0, i);
             req.Query = path.Substring(i + 1);
 
-            string[] paramsOfQuery = req.Query.Split('&');
+            string[] paramsOfQuery = req.Query.Split('&', StringSplitOptions.RemoveEmptyEntries);
             foreach (string paramOfQuery in paramsOfQuery)
             {
                 int j = paramOfQuery.IndexOf('=');
@@ -91,7 +91,7 @@ namespace DALRORO.Utility.SimpleHttpServer.Common
                     throw new RequestParserException(HttpStatusCode.BadRequest, "Missing value for parameter " + paramOfQuery);
 
                 string key = paramOfQuery.Substring(0, j);
-                string value = Uri.UnescapeDataString(paramOfQuery.Substring(j + 1));
+                string value = Uri.UnescapeDataString(paramOfQuery.Substring(j + 1).Replace('+', ' '));
 
                 if (req.Params.ContainsKey(key))
                     throw new RequestParserException(HttpStatusCode.BadRequest, "Duplicate parameter " + key);
