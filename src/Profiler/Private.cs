@@ -564,7 +564,7 @@ namespace DALRORO.Profiler
 
                 // Added before the request, so a completion that arrives early still finds and
                 // removes the entry.
-                s_TakeSnapshotPending.Add(filename);
+                lock (s_TakeSnapshotPending) s_TakeSnapshotPending.Add(filename);
                 Runtime.TakeProfileSnapshot(filename, true, origin, OnSnapshotCompleted);
 
                 // Wait for snapshot to complete
@@ -575,9 +575,12 @@ namespace DALRORO.Profiler
                     // later completion still removes the entry.
                     for (var i = 0; i < (s_TakeSnapshotMaxWait / s_TakeSnapshotWaitInterval); i++)
                     {
-                        if (!s_TakeSnapshotPending.Contains(filename))
+                        lock (s_TakeSnapshotPending)
                         {
-                            break;
+                            if (!s_TakeSnapshotPending.Contains(filename))
+                            {
+                                break;
+                            }
                         }
 
                         System.Threading.Thread.Sleep(s_TakeSnapshotWaitInterval);
@@ -590,18 +593,20 @@ namespace DALRORO.Profiler
                     OnSnapshotCompleted(filename);
                 }
 
-                RuntimeLogger.Log.Info("TakeSnapshot completed, origin={0} ok={1} wait={2} filename={3}", origin, !s_TakeSnapshotPending.Contains(filename), isConnected, filename);
+                bool ok;
+                lock (s_TakeSnapshotPending) ok = !s_TakeSnapshotPending.Contains(filename);
+                RuntimeLogger.Log.Info("TakeSnapshot completed, origin={0} ok={1} wait={2} filename={3}", origin, ok, isConnected, filename);
             }
         }
 
         /// <summary>
         /// Can run on the message-queue thread while TakeSnapshot polls the list under its own
-        /// lock; the list itself is not locked here.
+        /// lock, so both also lock the list itself.
         /// </summary>
         private static void OnSnapshotCompleted(string filename)
         {
             RuntimeLogger.Log.Info("OnSnapshotCompleted");
-            s_TakeSnapshotPending.Remove(filename);
+            lock (s_TakeSnapshotPending) s_TakeSnapshotPending.Remove(filename);
         }
 
         #endregion
