@@ -66,12 +66,18 @@ namespace DALRORO.Utility.SimpleHttpServer.Server
 
             while(IsRunning)
             {
+                // Stop clears both without waiting for this loop, so each pass reads them once.
+                TcpListener server = m_server;
+                IHttpServerHandler handler = m_handler;
+                if (server == null || handler == null)
+                    break;
+
                 try
                 {
-                    Socket socket = m_server.AcceptSocket();
+                    Socket socket = server.AcceptSocket();
                     if (socket.Connected)
                     {
-                        new HttpSession(m_handler, socket, OnHttpSessionStateChanged);
+                        new HttpSession(handler, socket, OnHttpSessionStateChanged);
                     }
                     else
                     {
@@ -92,7 +98,7 @@ namespace DALRORO.Utility.SimpleHttpServer.Server
                     if(IsRunning)
                     {
                         s_logger.Exception(this.FriendlyName + " error: StartThreadEntry, AcceptSocket failed, ex=" + ex.GetType().ToString(), ex);
-                        m_handler.OnHttpServerError(this.FriendlyName + " failed to listen for clients: " + ex.Message);
+                        handler.OnHttpServerError(this.FriendlyName + " failed to listen for clients: " + ex.Message);
                     }
                 }
             }

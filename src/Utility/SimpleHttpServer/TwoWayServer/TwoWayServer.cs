@@ -15,6 +15,8 @@ namespace DALRORO.Utility.SimpleHttpServer.TwoWayServer
 	/// </summary>
 	class TwoWayServer : HttpServer, IHttpServerHandler, ITwoWayServer
 	{
+		static DALRORO.Utility.Logging.Logger s_logger = DALRORO.Utility.Logging.LogManager.Instance.CreateLogger("TwoWayServer", DALRORO.Utility.Logging.LogLevel.Warning);
+
 		static int s_defaultPushTimeout = 60000;
 		/// <summary>
 		/// Wait per dequeue attempt, so a dropped session or the deadline is noticed within about a
@@ -192,18 +194,23 @@ namespace DALRORO.Utility.SimpleHttpServer.TwoWayServer
 
 			try
 			{
-				// Example: TickCount 5000 and PushTimeout 60000 give a deadline of 65000.
+				// Example: TickCount 5000 and PushTimeout 60000 give a deadline of 65000. The
+				// difference stays right when the tick counter wraps around.
 				int deadTick = Environment.TickCount + PushTimeout;
 				PushedContent content;
 				do
 				{
 					content = queue.Dequeue(s_dequeueTryPushTimeout);
-				} while (content == null && (Environment.TickCount < deadTick && session.IsConnected));
+				} while (content == null && (Environment.TickCount - deadTick < 0 && session.IsConnected));
 
-                // A disconnected session gets no response; content already dequeued for it is not
-                // sent.
+                // A disconnected session gets no response; content already dequeued for it is
+                // reported to its pusher as not sent.
                 if (!session.IsConnected) 
+				{
+					if (content != null && content.Completed != PushedContent.EmptyCompletedHandler)
+						content.Completed(content, false);
 					return;
+				}
 
 				if (content == null)
 				{
@@ -221,8 +228,9 @@ namespace DALRORO.Utility.SimpleHttpServer.TwoWayServer
 
 				}
 			}
-			catch(Exception)
+			catch(Exception ex)
 			{
+				s_logger.Exception("OnHttpSessionRequest", ex);
 			}
 		}
 
