@@ -25,16 +25,14 @@ namespace DALRORO.Profiler
 		{
             // Builds XML attributes with the given method's id, so the output reads as the count
             // and time attributed to that caller.
-            string str = String.Format("calls='{0}' totaltime='{1}' {2}", Calls, Elapsed, method.XMLAttrID);
-			return str;
+            return String.Format("calls='{0}' totaltime='{1}' {2}", Calls, Elapsed, method.XMLAttrID);
 		}
 
 		public static int CompareByElapsed( MethodCaller c1, MethodCaller c2 )
 		{
 			// Sorts in descending order of elapsed time, with the largest first; the subtraction
 			// assumes the totals are far enough apart to avoid int overflow.
-			int act = c2.Elapsed - c1.Elapsed;
-			return act;
+			return c2.Elapsed - c1.Elapsed;
 		}
 	}
 }

@@ -51,9 +51,7 @@ namespace DALRORO.Profiler
 
 		public override string ToString() 
 		{
-            string str;
-            str = String.Format("[{0}{1}, {2}]", Name, Parameters, Handle);
-            return str;
+            return String.Format("[{0}{1}, {2}]", Name, Parameters, Handle);
         }
 
         /// <summary>
@@ -62,9 +60,8 @@ namespace DALRORO.Profiler
 		public string XMLAttrID 
 		{
             get {
-                string attr = String.Format("handle='{0}' name='{1}' param='{2}'", 
-                                            Handle, ContentHelper.EscapeXml(Name), ContentHelper.EscapeXml(Parameters));
-                return attr;
+                return String.Format("handle='{0}' name='{1}' param='{2}'", 
+                                     Handle, ContentHelper.EscapeXml(Name), ContentHelper.EscapeXml(Parameters));
             }
         }
 

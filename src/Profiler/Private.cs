@@ -220,8 +220,7 @@ namespace DALRORO.Profiler
             }
             catch (Exception ex)
             {
-                var rex = new RuntimeException("InitRuntimeModule failed", ex);
-                throw rex;
+                throw new RuntimeException("InitRuntimeModule failed", ex);
             }
             finally
             {

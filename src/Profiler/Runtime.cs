@@ -38,8 +38,7 @@ namespace DALRORO.Profiler
                 // Windows CE (.NET Compact Framework) uses a separate folder. The log file is also
                 // written to whichever folder this returns.
                 bool isCF = System.Environment.OSVersion.Platform == System.PlatformID.WinCE;
-                string ret = isCF ? RuntimeConfig.Instance.ReportFolderNetCF : RuntimeConfig.Instance.ReportFolderNetFull;
-                return ret;
+                return isCF ? RuntimeConfig.Instance.ReportFolderNetCF : RuntimeConfig.Instance.ReportFolderNetFull;
             }
         }
 
@@ -49,8 +48,7 @@ namespace DALRORO.Profiler
             {
                 // Profiled means at least one method is registered. With none, the server calls
                 // and snapshots do nothing.
-                bool ret = (Private.Methods.Count > 0);
-                return ret;
+                return Private.Methods.Count > 0;
             }
         }
 
@@ -406,7 +404,7 @@ namespace DALRORO.Profiler
                 exitMethod.Invoke(null, null);
 
             } catch (Exception ex) {
-                RuntimeLogger.Log.Info("Shutdown: Application.Exit failed: {0}", new object[1] { ex.Message });
+                RuntimeLogger.Log.Info("Shutdown: Application.Exit failed: {0}", ex.Message);
             }
         }
 
@@ -419,7 +417,7 @@ namespace DALRORO.Profiler
                 Environment.Exit(0);
 
             } catch (Exception ex) {
-                RuntimeLogger.Log.Info("Shutdown: Application.Exit failed: {0}", new object[1] { ex.Message });
+                RuntimeLogger.Log.Info("Shutdown: Application.Exit failed: {0}", ex.Message);
             }
         }
 
@@ -432,7 +430,7 @@ namespace DALRORO.Profiler
                 System.Diagnostics.Process.GetCurrentProcess().Kill();
 
             } catch (Exception ex) {
-                RuntimeLogger.Log.Warning("Shutdown: kill process failed: {0}", new object[1] { ex.Message });
+                RuntimeLogger.Log.Warning("Shutdown: kill process failed: {0}", ex.Message);
             }
         }
 

@@ -93,9 +93,7 @@ namespace DALRORO.SigningUtilities
 
         public int CompareTo(SigningSettingList other)
         {
-            int ret = Count;
-	        int otherCount = other.Count;
-	        ret = ret.CompareTo(otherCount);
+	        int ret = Count.CompareTo(other.Count);
 	        if (ret != 0)
 		        return ret;
 
@@ -125,8 +123,7 @@ namespace DALRORO.SigningUtilities
                 return base.Equals(obj);
             SigningSettingList other = obj as SigningSettingList;
 
-            bool ret = CompareTo(other) == 0;
-            return ret;
+            return CompareTo(other) == 0;
         }
 
         public override int GetHashCode()

@@ -171,8 +171,7 @@ namespace DALRORO.Profiler.Common
                         }
                         // Milliseconds since PerfTick0; the cast to int wraps after about 24.8
                         // days of elapsed time.
-                        int perfCounter = (int)((now - PerfTick0) / PerfFreq);
-                        return perfCounter;
+                        return (int)((now - PerfTick0) / PerfFreq);
 
                     case Type.timeGetTime:	                // from winmm.dll, accurate to 1 millisecond
                         int now2 = timeGetTime();

@@ -36,10 +36,9 @@ namespace DALRORO.Profiler.RemoteControl
                 case LogLevel.Error: levelText = "error"; break;
             }
             // Escaped so quotes or angle brackets in the text cannot break the message element.
-            var content = DALRORO.Profiler.Common.ContentHelper.EscapeXml(message);
+            var content = ContentHelper.EscapeXml(message);
             var xml = String.Format(@"<message type='{0}'>{1}</message>", levelText, content);
-            var outbytes = Encoding.UTF8.GetBytes(xml);
-            return outbytes;
+            return Encoding.UTF8.GetBytes(xml);
         }
     }
 

@@ -30,10 +30,9 @@ namespace DALRORO.AssemblyInjector.Engine.Common
         public int CompareTo(ExcludeFileList other)
         {
             // Compare the number of item first
-            int c = Count;
             // Lists of different sizes are never equal, so the count alone orders them and the
             // element comparison below can assume equal lengths.
-            int r = c.CompareTo(other.Count);
+            int r = Count.CompareTo(other.Count);
             if (r != 0)
                 return r;
 
@@ -77,8 +76,7 @@ namespace DALRORO.AssemblyInjector.Engine.Common
 
             // Then the IComparable<ExcludeFileList> version
             ExcludeFileList other = obj as ExcludeFileList;
-            bool eq = CompareTo(other) == 0;
-            return eq;
+            return CompareTo(other) == 0;
         }
 
         /// <summary>

@@ -55,9 +55,7 @@ namespace DALRORO.Utility.SimpleHttpServer.Common
 
             byte[] bytes = new byte[list.Count];
             list.CopyTo(bytes, 0);
-            string line = Encoding.ASCII.GetString(bytes, 0, bytes.Length);
-
-            return line;
+            return Encoding.ASCII.GetString(bytes, 0, bytes.Length);
         }
 
         private static void ParseRequestLine(NetworkStream stream, HttpRequest req)

@@ -36,7 +36,7 @@ namespace DALRORO.Utility.SimpleHttpServer.Helpers
         {
             lock (m_lock)
             {
-                lock ((m_waitEvent))
+                lock (m_waitEvent)
                 {
                     if (this.Count > 0)
                     {
@@ -48,7 +48,7 @@ namespace DALRORO.Utility.SimpleHttpServer.Helpers
                 if (!m_waitEvent.WaitOne(timeout, false))
                     return default (T);
 
-                lock ((m_waitEvent))
+                lock (m_waitEvent)
                 {
                     return (T) base.Dequeue();
                 }
@@ -60,7 +60,7 @@ namespace DALRORO.Utility.SimpleHttpServer.Helpers
         {
             lock (m_lock)
             {
-                lock ((m_waitEvent))
+                lock (m_waitEvent)
                 {
                     base.Clear();
                     m_waitEvent.Reset();

@@ -7,8 +7,7 @@ namespace DALRORO.Utility.SimpleHttpServer.Helpers
     {
         public static string FormatRFC1123Date(DateTime t)
         {
-            string date = t.ToString("r", CultureInfo.InvariantCulture);
-            return date;
+            return t.ToString("r", CultureInfo.InvariantCulture);
         }
     }
 }

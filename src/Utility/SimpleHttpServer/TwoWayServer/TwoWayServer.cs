@@ -149,9 +149,7 @@ namespace DALRORO.Utility.SimpleHttpServer.TwoWayServer
 					m_PushedContentMap[url] = new PushedContentQueue();
 				}
 
-				PushedContentQueue pushQueue = m_PushedContentMap[url];
-				
-				return pushQueue;
+				return m_PushedContentMap[url];
 			}
 		}
 
