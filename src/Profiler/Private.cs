@@ -37,20 +37,20 @@ namespace DALRORO.Profiler
         /// </summary>
         internal static IList<MethodInfo> Methods = new List<MethodInfo>(s_MethodInfoSize);
         internal static int MethodCount = 0;
-        static bool m_IsRuntimeModuleStarted = false;
+        static bool s_IsRuntimeModuleStarted = false;
         /// <summary>
         /// Set when the first setup has ended, done or failed; the entry points read it without
         /// the lock.
         /// </summary>
-        static volatile bool m_IsRuntimeModuleInitialized = false;
+        static volatile bool s_IsRuntimeModuleInitialized = false;
         static string ExecutableName = "(unknown)";
         /// <summary>
         /// Holds the pieces of one name record until its terminating "." arrives; cleared after
         /// each record.
         /// </summary>
-        static IList<string> m_DecodedNamesBuf = new List<string>();
-        static string m_LastFilenameTimestamp = String.Empty;
-        static int m_LastFilenameUniqueExt = 0;
+        static IList<string> s_DecodedNamesBuf = new List<string>();
+        static string s_LastFilenameTimestamp = String.Empty;
+        static int s_LastFilenameUniqueExt = 0;
         static object s_FilenameLock = new object();
 
         #endregion
@@ -70,11 +70,11 @@ namespace DALRORO.Profiler
             {
                 var startedOk = true;
 
-                if (m_IsRuntimeModuleStarted)
+                if (s_IsRuntimeModuleStarted)
                 {
                     return;
                 }
-                m_IsRuntimeModuleStarted = true;
+                s_IsRuntimeModuleStarted = true;
 
                 // Hooked before the filter level is set and before any logging, so even the first
                 // messages reach the runtime logger.
@@ -224,7 +224,7 @@ namespace DALRORO.Profiler
             }
             finally
             {
-                m_IsRuntimeModuleInitialized = true;
+                s_IsRuntimeModuleInitialized = true;
                 System.Threading.Monitor.Exit(Methods);
             }
         }
@@ -282,31 +282,31 @@ namespace DALRORO.Profiler
         {
             if (name != ".")
             {
-                m_DecodedNamesBuf.Add(name);
+                s_DecodedNamesBuf.Add(name);
                 return;
             }
 
-            if (m_DecodedNamesBuf.Count < 2)
+            if (s_DecodedNamesBuf.Count < 2)
             {
                 // A record needs at least a type and a method before its dot.
-                throw new RuntimeException("OnNameDecoded: only read {0} before dot", m_DecodedNamesBuf.Count);
+                throw new RuntimeException("OnNameDecoded: only read {0} before dot", s_DecodedNamesBuf.Count);
             }
 
-            var type = m_DecodedNamesBuf[0];
-            var method = m_DecodedNamesBuf[1];
+            var type = s_DecodedNamesBuf[0];
+            var method = s_DecodedNamesBuf[1];
             var paramsStr = "";
-            for (var i = 2; i < m_DecodedNamesBuf.Count; ++i)
+            for (var i = 2; i < s_DecodedNamesBuf.Count; ++i)
             {
                 if (paramsStr.Length > 0)
                 {
                     paramsStr += ",";
                 }
-                paramsStr += m_DecodedNamesBuf[i];
+                paramsStr += s_DecodedNamesBuf[i];
             }
 
             var fullName = String.Format("{0}.{1}", type, method);
             RegisterMethod(fullName, paramsStr);
-            m_DecodedNamesBuf.Clear();
+            s_DecodedNamesBuf.Clear();
         }
 
         private static void RegisterMethod(string name, string parameters)
@@ -336,7 +336,7 @@ namespace DALRORO.Profiler
 
             try
             {
-                if (!m_IsRuntimeModuleInitialized)
+                if (!s_IsRuntimeModuleInitialized)
                 {
                     InitRuntimeModule(Assembly.GetCallingAssembly());
                 }
@@ -455,7 +455,7 @@ namespace DALRORO.Profiler
 
             try
             {
-                if (!m_IsRuntimeModuleInitialized)
+                if (!s_IsRuntimeModuleInitialized)
                 {
                     InitRuntimeModule(Assembly.GetCallingAssembly());
                 }
@@ -509,14 +509,14 @@ namespace DALRORO.Profiler
             {
                 var now = DateTime.Now;
                 var ts = now.ToString(@"yyyyMMdd-HHmmss");
-                if (ts == m_LastFilenameTimestamp)
+                if (ts == s_LastFilenameTimestamp)
                 {
-                    ts += String.Format("-{0}", ++m_LastFilenameUniqueExt);
+                    ts += String.Format("-{0}", ++s_LastFilenameUniqueExt);
                 }
                 else
                 {
-                    m_LastFilenameTimestamp = ts;
-                    m_LastFilenameUniqueExt = 0;
+                    s_LastFilenameTimestamp = ts;
+                    s_LastFilenameUniqueExt = 0;
                 }
                 return String.Format("profile-{0}-{1}.{2}", ExecutableName, ts, Naming.ReportInfo.Extension);
             }

@@ -19,8 +19,8 @@ namespace DALRORO.Profiler
 
         private static object s_LogEventLock = new object();
 
-        private static bool m_IsInitialized = false;
-        private static object m_IsInitializedLock = new object();
+        private static bool s_IsInitialized = false;
+        private static object s_IsInitializedLock = new object();
 
         internal static void OnLogEvent(LogLevel level, string message)
         {
@@ -83,13 +83,13 @@ namespace DALRORO.Profiler
         /// </summary>
         public static void InitRuntimeLogger()
         {
-            if (m_IsInitialized)
+            if (s_IsInitialized)
                 return;
 
-            lock (m_IsInitializedLock) {
-                if (m_IsInitialized)
+            lock (s_IsInitializedLock) {
+                if (s_IsInitialized)
                     return;
-                m_IsInitialized = true;
+                s_IsInitialized = true;
             }
         }
 

@@ -15,7 +15,7 @@ namespace DALRORO.Profiler.Common
         {
             // Expects "Name, Version=..., Culture=..., PublicKeyToken=..." in that order; any
             // other shape yields the empty defaults below.
-            var m = m_FullNameRx.Match(fullname);
+            var m = s_FullNameRx.Match(fullname);
             if (!m.Success)
             {
                 Name = "";
@@ -36,7 +36,7 @@ namespace DALRORO.Profiler.Common
             try { PublicKeyToken = m.Groups[4].Value == "null" ? null : m.Groups[4].Value; }
             catch { }
         }
-        private static Regex m_FullNameRx = new Regex(@"([^,]+),\s*Version=([^,]+),\s*Culture=([^,]+),\s*PublicKeyToken=(.+)");
+        private static Regex s_FullNameRx = new Regex(@"([^,]+),\s*Version=([^,]+),\s*Culture=([^,]+),\s*PublicKeyToken=(.+)");
 
         /// <summary>
         /// The assembly name, as returned by AssemblyName.Name

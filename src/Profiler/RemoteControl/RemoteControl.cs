@@ -89,8 +89,8 @@ namespace DALRORO.Profiler.RemoteControl
 
         #region OutgoingMessageQueue
 
-        int s_OutgoingMessageQueueDequeueTimeout = 2000;
-        int s_OutgoingMessageQueueRetryInterval = 1000;
+        int m_OutgoingMessageQueueDequeueTimeout = 2000;
+        int m_OutgoingMessageQueueRetryInterval = 1000;
 
         BlockingQueue<PushedContent> m_OutgoingMessageQueue = new BlockingQueue<PushedContent>();
 
@@ -109,12 +109,12 @@ namespace DALRORO.Profiler.RemoteControl
             {
                 // The timeout lets the loop see m_running turn false even while the queue stays
                 // empty.
-                var pc = m_OutgoingMessageQueue.Dequeue(s_OutgoingMessageQueueDequeueTimeout);
+                var pc = m_OutgoingMessageQueue.Dequeue(m_OutgoingMessageQueueDequeueTimeout);
                 if (null == pc)
                 {
                     if (m_running)
                     {
-                        Thread.Sleep(s_OutgoingMessageQueueRetryInterval);
+                        Thread.Sleep(m_OutgoingMessageQueueRetryInterval);
                     }
 
                     continue;
@@ -133,7 +133,7 @@ namespace DALRORO.Profiler.RemoteControl
 
                     if (null == address)
                     {
-                        Thread.Sleep(s_OutgoingMessageQueueRetryInterval);
+                        Thread.Sleep(m_OutgoingMessageQueueRetryInterval);
                         continue;
                     }
 
@@ -150,7 +150,7 @@ namespace DALRORO.Profiler.RemoteControl
                     catch
                     {}
 
-                    Thread.Sleep(s_OutgoingMessageQueueRetryInterval);
+                    Thread.Sleep(m_OutgoingMessageQueueRetryInterval);
                 }
             }
             RuntimeLogger.Log.Info("ProcessMessageQueueThreadEntry done");
