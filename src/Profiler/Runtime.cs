@@ -190,11 +190,11 @@ namespace DALRORO.Profiler
                         // The summary lists only methods that were called or are currently active.
                         // The active attribute is omitted when the count is zero.
                         foreach (MethodInfo mi in Private.Methods) {
-                            MethodCaller tmp = mi.Total;
-                            int ccaCnt = mi.CurrentActiveCalls;
-                            if (tmp.Calls != 0 || ccaCnt != 0) {
-                                string ccaAttr = (ccaCnt == 0) ? string.Empty : string.Format(" active='{0}'", ccaCnt);
-                                writer.WriteLine("<total {0}{1}/>", tmp.FormatStatusAttr(mi), ccaAttr);
+                            MethodCaller total = mi.Total;
+                            int activeCalls = mi.CurrentActiveCalls;
+                            if (total.Calls != 0 || activeCalls != 0) {
+                                string activeAttr = (activeCalls == 0) ? string.Empty : string.Format(" active='{0}'", activeCalls);
+                                writer.WriteLine("<total {0}{1}/>", total.FormatStatusAttr(mi), activeAttr);
                             }
                         }
                         writer.WriteLine("</summary>");
@@ -243,8 +243,8 @@ namespace DALRORO.Profiler
                             // ever holds a complete report. File.Move throws if the target already
                             // exists; that error is logged and the report is still posted.
                             string tempPath = reportPath + ".tmp";
-                            using (StreamWriter sr = File.CreateText(tempPath)) {
-                                sr.Write(data);
+                            using (StreamWriter fileWriter = File.CreateText(tempPath)) {
+                                fileWriter.Write(data);
                             }
                             File.Move(tempPath, reportPath);
 
@@ -389,13 +389,13 @@ namespace DALRORO.Profiler
                 RuntimeLogger.Log.Info("Shutdown: call Application.Exit()");
 
                 string pubkeyRef = "b77a5c561934e089";
-                string assemblyName = "System.Windows.Forms.Application,System.Windows.Forms,Culture=neutral,Version=2.0.0.0,PublicKeyToken=" + pubkeyRef;
+                string typeName = "System.Windows.Forms.Application,System.Windows.Forms,Culture=neutral,Version=2.0.0.0,PublicKeyToken=" + pubkeyRef;
                 // Resolving the type by name needs no compile-time reference to Windows Forms. If
                 // the type cannot be loaded this is null, which is logged and the next step
                 // follows.
-                Type appType = Type.GetType(assemblyName);
+                Type appType = Type.GetType(typeName);
                 if (appType == null) {
-                    throw new Exception("Application type is null; assemblyname is " + assemblyName);
+                    throw new Exception("Application type is null; assemblyname is " + typeName);
                 }
                 System.Reflection.MethodInfo exitMethod = appType.GetMethod("Exit", BindingFlags.Public | BindingFlags.Static);
                 if (exitMethod == null) {

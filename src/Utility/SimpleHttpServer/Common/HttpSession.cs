@@ -248,9 +248,9 @@ namespace DALRORO.Utility.SimpleHttpServer.Common
         string FormatResponseHeaders(IResponseHeaders headers)
         {
             var builder = new StringBuilder();
-            foreach (var Header in headers)
-                if (!string.IsNullOrEmpty(Header.Value))
-                    builder.Append(string.Format("{0}:{1}\r\n", Header.Key, Header.Value));
+            foreach (var header in headers)
+                if (!string.IsNullOrEmpty(header.Value))
+                    builder.Append(string.Format("{0}:{1}\r\n", header.Key, header.Value));
 
             foreach (string c in headers.Cookies)
                 if (c != null)
