@@ -18,7 +18,7 @@ namespace DALRORO.Profiler.Tests
             Assert.Equal("$(AppDir)", old.OutputFolder);
             Assert.Equal(RuntimeConfig.Instance.ReportFolderNetFull, old.ReportFolderNetFull);
             Assert.Equal(RuntimeConfig.Instance.ReportFolderNetCF, old.ReportFolderNetCF);
-            Assert.Equal(4515, old.ServerControlPort);
+            Assert.Equal(RuntimeConfig.Instance.ServerControlPort, old.ServerControlPort);
             AppConfig same = new AppConfig { OutputFolder = "$(AppDir)" };
             AppConfig.Sanitize(same);
             Assert.True(old.Equals(same));

@@ -29,7 +29,7 @@ namespace DALRORO.Utility
 
         public new T Dequeue()
         {
-            return Dequeue(-1);
+            return Dequeue(Timeout.Infinite);
         }
 
         /// <summary>
