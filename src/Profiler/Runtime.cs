@@ -37,7 +37,7 @@ namespace DALRORO.Profiler
             {
                 // Windows CE (.NET Compact Framework) uses a separate folder. The log file is also
                 // written to whichever folder this returns.
-                bool isCF = System.Environment.OSVersion.Platform == System.PlatformID.WinCE;
+                bool isCF = Environment.OSVersion.Platform == PlatformID.WinCE;
                 return isCF ? RuntimeConfig.Instance.ReportFolderNetCF : RuntimeConfig.Instance.ReportFolderNetFull;
             }
         }
@@ -176,7 +176,7 @@ namespace DALRORO.Profiler
                         // string.
                         long reportUTCTicks = DateTime.UtcNow.Ticks;
                         string clrVersion = Environment.Version.ToString();
-                        string profilerVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
+                        string profilerVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
                         writer.WriteLine("<report version='{0}' time='{1}' utc='{2}' clr='{3}' profiler='{4}'>",
                             RuntimeConfig.ReportVersion, reportTime, reportUTCTicks, clrVersion, profilerVersion);
@@ -319,10 +319,10 @@ namespace DALRORO.Profiler
                 } else {
                     RuntimeLogger.Log.Info("OnPostSnapshotCompleted ok, report={0}", fpath);
 
-                    bool isCF = System.Environment.OSVersion.Platform == System.PlatformID.WinCE;
+                    bool isCF = Environment.OSVersion.Platform == PlatformID.WinCE;
                     if (isCF) {
                         try {
-                            System.IO.File.Delete(fpath);
+                            File.Delete(fpath);
                             RuntimeLogger.Log.Info("Removed pushed report {0}", fpath);
 
                         } catch (Exception ex) {

@@ -45,7 +45,7 @@ namespace DALRORO.Profiler
 
         private RuntimeConfig() {}
 
-        public static DALRORO.Profiler.Config.IAppConfig Instance
+        public static IAppConfig Instance
         {
 			get
 			{

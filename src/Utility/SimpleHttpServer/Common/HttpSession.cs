@@ -12,7 +12,7 @@ namespace DALRORO.Utility.SimpleHttpServer.Common
 
     internal class HttpSession : IHttpSession
     {
-		static DALRORO.Utility.Logging.Logger s_logger = DALRORO.Utility.Logging.LogManager.Instance.CreateLogger("HttpSession", DALRORO.Utility.Logging.LogLevel.Warning);
+		static Logger s_logger = LogManager.Instance.CreateLogger("HttpSession", LogLevel.Warning);
 
         private const int s_CloseTimeout = 2000;
         private readonly Server.IHttpServerHandler m_handler;
@@ -37,7 +37,7 @@ namespace DALRORO.Utility.SimpleHttpServer.Common
         {
             s_logger.Info("SessionThreadEntry: m_socket.Con={0}", m_socket.Connected);
 
-            System.Threading.Thread.CurrentThread.Name = "HttpSession " + GetHashCode();
+            Thread.CurrentThread.Name = "HttpSession " + GetHashCode();
 
             if (m_StateChanged != null) m_StateChanged(this, true);
             try

@@ -10,7 +10,7 @@ namespace DALRORO.Utility.SimpleHttpServer.Server
 {
     internal class HttpServer : IHttpServer
     {
-        static DALRORO.Utility.Logging.Logger s_logger = DALRORO.Utility.Logging.LogManager.Instance.CreateLogger("HttpServer", DALRORO.Utility.Logging.LogLevel.Warning);
+        static Logger s_logger = LogManager.Instance.CreateLogger("HttpServer", LogLevel.Warning);
 
         const int s_AcceptSocketWait = 1000;
 

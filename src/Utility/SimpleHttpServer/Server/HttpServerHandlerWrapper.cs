@@ -18,7 +18,7 @@ namespace DALRORO.Utility.SimpleHttpServer.Server
             m_handler = handler;
         }
 
-        static DALRORO.Utility.Logging.Logger s_logger = DALRORO.Utility.Logging.LogManager.Instance.CreateLogger("HttpServerHandlerWrapper");
+        static Logger s_logger = LogManager.Instance.CreateLogger("HttpServerHandlerWrapper");
 
         public void OnHttpServerStart(bool ok, string message)
         {

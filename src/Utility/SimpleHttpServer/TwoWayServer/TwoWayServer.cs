@@ -15,7 +15,7 @@ namespace DALRORO.Utility.SimpleHttpServer.TwoWayServer
 	/// </summary>
 	class TwoWayServer : HttpServer, IHttpServerHandler, ITwoWayServer
 	{
-		static DALRORO.Utility.Logging.Logger s_logger = DALRORO.Utility.Logging.LogManager.Instance.CreateLogger("TwoWayServer", DALRORO.Utility.Logging.LogLevel.Warning);
+		static Logger s_logger = LogManager.Instance.CreateLogger("TwoWayServer", LogLevel.Warning);
 
 		static int s_defaultPushTimeout = 60000;
 		/// <summary>
